@@ -69,7 +69,7 @@ namespace OneCommanderUpdater
 				}
 				else
 				{
-					await Task.Run(() => worker.Start(update, getLatest, cancellation.Token));
+					await WaitAndUpdate(update, getLatest);
 				}
 			}
 			catch (OperationCanceledException)
