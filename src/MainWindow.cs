@@ -32,7 +32,7 @@ namespace OneCommanderUpdater
 		[DllImport("kernel32.dll", SetLastError = true)]
 		private static extern bool CloseHandle(IntPtr hObject);
 
-		private string _exePath => worker.InstallDirectory;
+		private string installDirectory => worker.InstallDirectory;
 		private readonly static HttpClient httpClient = new HttpClient
 		{
 			Timeout = TimeSpan.FromSeconds(30)
@@ -97,7 +97,7 @@ namespace OneCommanderUpdater
 
 		private async Task<bool> WaitForOCToClose()
 		{
-			string executable = Path.Combine(_exePath, "OneCommander.exe");
+			string executable = Path.Combine(installDirectory, "OneCommander.exe");
 			// Checks up to 30 times, one second apart, and returns false if the app is still
 			// running after the last check.
 			for (int remaining = 30; remaining > 0; remaining--)
@@ -129,7 +129,7 @@ namespace OneCommanderUpdater
 
 		private async Task WaitAndUpdate(PortableUpdate update, bool getLatest)
 		{
-			string updateFile = Path.Combine(_exePath, "update.zip");
+			string updateFile = Path.Combine(installDirectory, "update.zip");
 			if (update.NeedsRecovery)
 			{
 				if (!await WaitForOCToClose())
@@ -142,7 +142,7 @@ namespace OneCommanderUpdater
 			}
 			else await Task.Run(update.Recover);
 
-			bool BetaBuild = File.Exists(Path.Combine(_exePath, "BetaInformation.txt"));
+			bool BetaBuild = File.Exists(Path.Combine(installDirectory, "BetaInformation.txt"));
 
 			string archSuffix = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "-arm64" : string.Empty;
 			// The beta marker file takes precedence over the /latest switch.
@@ -288,7 +288,7 @@ namespace OneCommanderUpdater
 		{
 			try
 			{
-				string oc = Path.Combine(_exePath, "onecommander.exe");
+				string oc = Path.Combine(installDirectory, "onecommander.exe");
 				if (File.Exists(oc))
 				{
 					Process.Start(new ProcessStartInfo(oc) { UseShellExecute = true });
@@ -313,7 +313,7 @@ namespace OneCommanderUpdater
 		{
 			CloseConnector();
 
-			string connector = Path.Combine(_exePath, "OneCommanderConnector.exe");
+			string connector = Path.Combine(installDirectory, "OneCommanderConnector.exe");
 			if (!File.Exists(connector)) return;
 
 			try
@@ -331,7 +331,7 @@ namespace OneCommanderUpdater
 
 		private void CloseConnector()
 		{
-			string connector = Path.Combine(_exePath, "OneCommanderConnector.exe");
+			string connector = Path.Combine(installDirectory, "OneCommanderConnector.exe");
 			foreach (Process p in Process.GetProcessesByName("OneCommanderConnector"))
 			{
 				using (p)
