@@ -142,11 +142,11 @@ namespace OneCommanderUpdater
 			}
 			else await Task.Run(update.Recover);
 
-			bool BetaBuild = File.Exists(Path.Combine(installDirectory, "BetaInformation.txt"));
+			bool betaBuild = File.Exists(Path.Combine(installDirectory, "BetaInformation.txt"));
 
-			string archSuffix = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "-arm64" : string.Empty;
+			string archSuffix = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "-arm64" : string.Empty;
 			// The beta marker file takes precedence over the /latest switch.
-			string buildType = BetaBuild ? "beta" : getLatest ? "ahead" : string.Empty;
+			string buildType = betaBuild ? "beta" : getLatest ? "ahead" : string.Empty;
 			// For example, a beta build on ARM64 reads "versionbeta-arm64.txt", and a regular x64
 			// build reads "version.txt".
 			Uri versionUri = new Uri("https://downloads.example/version" + buildType + archSuffix + ".txt");
